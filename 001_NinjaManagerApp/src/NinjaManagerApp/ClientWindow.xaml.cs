@@ -146,7 +146,7 @@ namespace NinjaManagerApp
                 Task.Run(SaveSettings);
                 // While the scheduler is not idle, the window always hides instead of closing.
                 // ForceClose from the tray menu bypasses only the StartInTray rule.
-                if (Core.SchedulerState != Core.SchedulerStates.Idle || (Core.ActiveSettings.StartInTray && !ForceClose))
+                if (Core.SchedulerState != Core.SchedulerStatus.Idle || (Core.ActiveSettings.StartInTray && !ForceClose))
                 {
                     MinimizeToTray(true);
                     e.Cancel = true;
@@ -256,7 +256,7 @@ namespace NinjaManagerApp
             // A null Tag or 0 starts a run, and 2 stops it. Any other Tag value does nothing.
             if (runNowButton.Tag == null || (int)runNowButton.Tag == 0)
             {
-                var triggerResult = Core.TryStartRun(Core.StartReason.Initialize);
+                var triggerResult = Core.TryStartRun(Core.StartReason.Manual);
             }
             else if ((int)runNowButton.Tag == 2)
             {
@@ -270,8 +270,8 @@ namespace NinjaManagerApp
         {
             mainTabs.Dispatcher.InvokeAsync(() => { mainTabs.SelectedIndex = 0; });
 
-            if (Core.SchedulerState == Core.SchedulerStates.Idle) { Core.StartScheduler(Core.ScheduleStartReason.Start); }
-            else Core.StopScheduler(Core.ScheduleStopReason.Cancel);
+            if (Core.SchedulerState == Core.SchedulerStatus.Idle) { Core.StartScheduler(Core.ScheduleStartReason.ManualStart); }
+            else Core.StopScheduler(Core.ScheduleStopReason.ManualStop);
 
         }
 

@@ -1,3 +1,4 @@
+using GalreRo;
 using NinjaManagerApp;
 
 using System;
@@ -173,10 +174,10 @@ namespace NinjaManagerApp
                         Core.ShowMessage(response.Message, ResTable.STR_DEBUG_CREATING);
                 }
 
-                // IsDone ends the run even when Message is empty. Only the quit text maps to Quit;
-                // anything else counts as Completed.
+                // IsDone ends the run even when Message is empty. Only the quit text maps to
+                // Cancelled; anything else counts as Finished.
                 if (response != null && response.IsDone && Core != null)
-                    Core.FinishRun(response.Message == ResTable.STR_QUIT ? Core.StopReason.Quit : Core.StopReason.Completed);
+                    Core.FinishRun(response.Message == ResTable.STR_QUIT ? Core.StopReason.Cancelled : Core.StopReason.Finished);
             }
         }
 

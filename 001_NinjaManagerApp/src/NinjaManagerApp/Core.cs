@@ -416,17 +416,28 @@ namespace NinjaManagerApp
             // no Application.
             _ = Application.Current?.Dispatcher.InvokeAsync(() =>
             {
-                Core.ParentWindow.llbMessages.Items.Insert(0, new Feedback(DateTime.Now, message, title));
+                FeedbackList.Insert(0, new Feedback(message, title));
             });
 
             ParentWindow?.ScrollLogToEnd();
         }
 
+        /// <summary>
+        /// Keeps one line up to date: message is the line's key, title its new text. The line of
+        /// that key is updated in place, and added only when there is none.
+        /// </summary>
         internal static void ShowNotice(string message, string title)
         {
             Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                Core.ParentWindow.llbMessages.Items.Insert(0, new Feedback(DateTime.Now, message, title));
+                var existing = FeedbackList.FirstOrDefault(f => f.Type == message);
+                if (existing == null)
+                {
+                    FeedbackList.Insert(0, new Feedback(title, message));
+                    return;
+                }
+                existing.Message = title;
+                existing.OnPropertyChanged(nameof(Feedback.Message));
             });
         }
 
@@ -473,14 +484,14 @@ namespace NinjaManagerApp
         {
             Scheduled = 0,
             Manual = 1,
-            Retry = 2,
-            Resumed = 3
+            Restart = 2,
+            AutoRestart = 3
         };
 
         internal enum ScheduleStartReason
         {
             ManualStart = 0,
-            TimerStart = 1,
+            Launch = 1,
             Restart = 2
         };
 

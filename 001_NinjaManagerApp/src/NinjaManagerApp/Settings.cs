@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using System.IO;
 using System.Windows;
+using GalreRo;
 using Support;
 
 namespace NinjaManagerApp

@@ -24,6 +24,17 @@ namespace Support
 
         #region Methods
         /// <summary>
+        /// Watches the process and attaches the handler to its Exited event.
+        /// </summary>
+        internal void Watch(Process process, EventHandler handler)
+        {
+            NtProcess = process;
+            Handler = handler;
+            NtProcess.EnableRaisingEvents = true;
+            NtProcess.Exited += Handler;
+        }
+
+        /// <summary>
         /// Detaches the Exited handler before dropping the reference, so the process no longer
         /// calls back into this watcher. The Process object is not disposed here.
         /// </summary>

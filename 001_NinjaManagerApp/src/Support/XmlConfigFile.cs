@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using NinjaManagerApp;
 
@@ -42,6 +44,17 @@ namespace Support
                 // Load errors are shown to the user, not thrown.
                 Core.ShowMessage(ex.Message, ResTable.STR_DEBUG_XML_ERROR);
             }
+        }
+
+        /// <summary>
+        /// The texts of the nodes the XPath selects; none when the file is missing.
+        /// </summary>
+        internal List<string> GetValues(string xpath)
+        {
+            if (Doc == null)
+                return new List<string>();
+
+            return Doc.SelectNodes(xpath).Cast<XmlNode>().Select(node => node.InnerText).ToList();
         }
 
         public void Dispose()
