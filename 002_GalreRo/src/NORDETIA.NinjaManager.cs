@@ -1,13 +1,10 @@
 #region Using declarations
 using NinjaTrader.Cbi;
 using NinjaTrader.Core;
-using NinjaTrader.Data;
 using NinjaTrader.Gui;
 using NinjaTrader.Gui.Chart;
-using NinjaTrader.Gui.SuperDom;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.Gui.Tools;
-using NinjaTrader.NinjaScript.AddOns;
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -28,11 +25,9 @@ using DataFormat = System.Windows.DataFormat;
 using Button = System.Windows.Controls.Button;
 using System.Collections.Concurrent;
 using System.Security.Policy;
-using NinjaTrader.NinjaScript.DrawingTools;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using NinjaTrader.Cbi.MarketAnalyzerColumns;
 using System.Windows.Threading;
 using System.Windows.Interop;
 using System.Drawing.Printing;
@@ -446,6 +441,9 @@ namespace GalreRo
                     // The workspace just opened is the one hidden before the next is opened.
                     currWs = ws;
                 }
+
+                if (this.CommandMessage.CycleCharts)
+                    await CycleCharts();
 
                 OnDone();
             }
