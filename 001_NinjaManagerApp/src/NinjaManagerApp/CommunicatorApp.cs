@@ -72,20 +72,20 @@ namespace NinjaManagerApp
         {
             try
             {
-                // The token only stops the task from starting. Once it is running, Connect and
-                // Serialize are not cancelled.
+                // The token only stops the task from starting. Once it is running, the wait and
+                // Serialize are not cancelled; CloseMessagePipe releases a server that waits.
                 return await Task.Run(() =>
                 {
-                    using (var pipe = new NamedPipeClientStream(pipeName))
+                    // The app serves the pipe and waits until the add-on connects to read.
+                    using (PipeMessage = new NamedPipeServerStream(pipeName, PipeDirection.InOut))
                     {
-                        // Waits at most 100 ms for a listener. A timeout throws and ends as false.
-                        pipe.Connect(100);
+                        PipeMessage.WaitForConnection();
 
                         // Disposing the writer flushes the XML and closes the pipe before true is
                         // returned.
-                        using (var writer = new StreamWriter(pipe))
+                        using (var writer = new StreamWriter(PipeMessage))
                         {
-                            var serializer1 = new XmlSerializer(typeof(CommandMessage));
+                            var serializer1 = new XmlSerializer(arguments.GetType());
                             serializer1.Serialize(writer, arguments);
                         }
                     }
@@ -95,8 +95,8 @@ namespace NinjaManagerApp
             }
             catch (Exception)
             {
-                // Timeouts, serialization errors and cancellation all end as false instead of
-                // throwing.
+                // A busy or closed pipe, serialization errors and cancellation all end as false
+                // instead of throwing.
                 return false;
             }
         }
