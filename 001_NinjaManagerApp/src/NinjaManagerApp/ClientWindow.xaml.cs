@@ -161,12 +161,13 @@ namespace NinjaManagerApp
         internal void InvokeStateUpdate(int state)
         {
             // Each call first resets the button to its defaults, so each state only sets what
-            // differs. 0 enables scheduling, 1 shows Start, and 2 locks both buttons while work
-            // runs. Other values keep the defaults.
+            // differs. The state is kept as the button's Tag for btnRunNow_Click. 0 enables
+            // scheduling, 1 shows Start, and 2 locks scheduling while work runs and leaves the
+            // button as the stop. Other values keep the defaults.
             runNowButton.Dispatcher.InvokeAsync(() => {
                 runNowButton.Content = "_Process";
                 runNowButton.Background = ((VisualBrush)(FindResource("brush_main")));
-                runNowButton.Tag = null;
+                runNowButton.Tag = state;
                 runNowButton.IsEnabled = true;
                 switch (state)
                 {
@@ -185,7 +186,6 @@ namespace NinjaManagerApp
                     case 2:
                         {
                             runNowButton.Content = "_Working";
-                            runNowButton.IsEnabled = false;
                             runScheduleButton.IsEnabled = false;
                             break;
                         }
@@ -253,7 +253,8 @@ namespace NinjaManagerApp
         private void btnRunNow_Click(object sender, RoutedEventArgs e)
         {
             mainTabs.Dispatcher.InvokeAsync(() => { mainTabs.SelectedIndex = 0; });
-            // A null Tag or 0 starts a run, and 2 stops it. Any other Tag value does nothing.
+            // A null Tag or 0 starts a run, and 2 stops it. Any other Tag value, such as 1 while
+            // NinjaTrader starts, does nothing.
             if (runNowButton.Tag == null || (int)runNowButton.Tag == 0)
             {
                 var triggerResult = Core.TryStartRun(Core.StartReason.Manual);

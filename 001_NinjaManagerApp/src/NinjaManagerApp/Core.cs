@@ -170,6 +170,8 @@ namespace NinjaManagerApp
                     // LockWorkStation returns false on failure, and that result is ignored.
                     _ = LockWorkStation();
                 }
+                if (ActiveSettings.ExitOnFinish)
+                    _ = ParentWindow.Dispatcher.InvokeAsync(ParentWindow.CloseAfterDelay);
             }
         }
 
