@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using NinjaManagerApp;
@@ -14,27 +15,28 @@ namespace NinjaManager.Tests
             var core = Sandbox.StartCore();
             var holder = core.SaveHolder;
             var warnings = new List<bool>();
+            Action<string, bool> feedback = (message, warning) => warnings.Add(warning);
             List<string> shown = null;
 
-            holder.SaveTemplate("", (message, warning) => warnings.Add(warning), list => shown = list);
+            holder.SaveTemplate("", feedback, list => shown = list);
             Assert.Equal(new[] { true }, warnings);
             Assert.Empty(holder.SettingsList);
 
             core.ActiveSettings.WorkspaceWaitSec = 30;
-            holder.SaveTemplate("Morning", (message, warning) => warnings.Add(warning), list => shown = list);
+            holder.SaveTemplate("Morning", feedback, list => shown = list);
             core.ActiveSettings.WorkspaceWaitSec = 40;
-            holder.SaveTemplate("Evening", (message, warning) => warnings.Add(warning), list => shown = list);
+            holder.SaveTemplate("Evening", feedback, list => shown = list);
             core.ActiveSettings.WorkspaceWaitSec = 50;
-            holder.SaveTemplate("Morning", (message, warning) => warnings.Add(warning), list => shown = list);
+            holder.SaveTemplate("Morning", feedback, list => shown = list);
 
             Assert.Equal(new[] { "Evening", "Morning" }, shown);
             Assert.Equal(50, holder.SettingsList.Single(s => s.Name == "Morning").WorkspaceWaitSec);
 
-            holder.LoadTemplate("Evening", (message, warning) => warnings.Add(warning), null);
+            holder.LoadTemplate("Evening", feedback, null);
             Assert.Equal(40, core.ActiveSettings.WorkspaceWaitSec);
             Assert.Equal("Evening", core.ActiveSettings.Name);
 
-            holder.DeleteTemplate("Morning", (message, warning) => warnings.Add(warning), list => shown = list);
+            holder.DeleteTemplate("Morning", feedback, list => shown = list);
             Assert.Equal(new[] { "Evening" }, shown);
             Assert.Equal(new[] { true, false, false, false, false, false }, warnings);
         }
