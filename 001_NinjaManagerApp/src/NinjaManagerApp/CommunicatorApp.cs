@@ -109,7 +109,7 @@ namespace NinjaManagerApp
                 {
                     // Connecting as a client to our own feedback pipe name releases a
                     // WaitForConnection blocked in FeedbackRead, so the server can be disposed.
-                    using (var pipe = new NamedPipeClientStream(ResTable.STR_PIPE_FEEDBACK))
+                    using (var pipe = new NamedPipeClientStream(CONST_PIPE_FEEDBACK))
                     {
                         pipe.Connect(100);
 
@@ -132,7 +132,7 @@ namespace NinjaManagerApp
             {
                 try
                 {
-                    using (var pipe = new NamedPipeClientStream(ResTable.STR_PIPE_COMMAND))
+                    using (var pipe = new NamedPipeClientStream(CONST_PIPE_COMMAND))
                     {
                         pipe.Connect(100);
 
@@ -193,7 +193,7 @@ namespace NinjaManagerApp
 
                 // A new server is created for each message. Disposing the reader below closes it
                 // again.
-                PipeFeedback = new NamedPipeServerStream(ResTable.STR_PIPE_FEEDBACK, PipeDirection.InOut);
+                PipeFeedback = new NamedPipeServerStream(CONST_PIPE_FEEDBACK, PipeDirection.InOut);
                 PipeFeedback.WaitForConnection();
 
                 var serializer1 = new XmlSerializer(typeof(FeedbackMessage));

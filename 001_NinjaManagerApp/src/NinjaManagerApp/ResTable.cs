@@ -5,9 +5,6 @@ namespace NinjaManagerApp
     /// </summary>
     internal static class ResTable
     {
-        internal const string STR_PIPE_COMMAND = "NinjaManagerCommand";
-        internal const string STR_PIPE_FEEDBACK = "NinjaManagerFeedback";
-
         /// <summary>
         /// The last feedback that the add-on sends when it is aborted, with its leading star.
         /// </summary>
