@@ -38,6 +38,7 @@ namespace NinjaManager.Tests
 
             holder.DeleteTemplate("Morning", feedback, list => shown = list);
             Assert.Equal(new[] { "Evening" }, shown);
+            Assert.Equal(new[] { "Evening" }, Sandbox.StartCore().SaveHolder.SettingsListVisual);
             Assert.Equal(new[] { true, false, false, false, false, false }, warnings);
         }
 

@@ -91,6 +91,7 @@ namespace NinjaManagerApp
             int count = SettingsList.RemoveAll(e => e.Name == name);
             updateVisualList?.Invoke(SettingsListVisual);
             feedback?.Invoke("Template [" + name + "] deleted successfully!", false);
+            SaveToXml();
         }
         public void SaveToXml()
         {
