@@ -111,7 +111,9 @@ namespace GalreRo
             try
             {
                 bool isEnded = false;
-                while (!IsAborted && !isEnded)
+                // After an abort the sender still drains what is queued, such as the Aborted
+                // message, before it stops.
+                while ((!IsAborted || !FeedbackQueue.IsEmpty) && !isEnded)
                 {
                     while (FeedbackQueue.Count > 0)
                     {
@@ -174,8 +176,13 @@ namespace GalreRo
             }
             finally
             {
-                // Clearing the flag lets the next AddFeedbackToApp start a fresh sender.
-                IsFeedbackWorking = false;
+                // Clearing the flag lets the next AddFeedbackToApp start a fresh sender. A message
+                // queued while this sender was ending saw the flag still set, so it starts one here.
+                bool restart;
+                lock (feedbackLock)
+                    IsFeedbackWorking = restart = !FeedbackQueue.IsEmpty;
+                if (restart)
+                    FeedbackSender();
             }
         }
     }

@@ -76,12 +76,19 @@ namespace NinjaManager.Tests
         [Fact]
         public async Task TheAbortReachesTheAddOn()
         {
-            var sent = new CommunicatorApp().SendAbortAsync(CancellationToken.None);
+            var app = new CommunicatorApp();
+            var sent = app.SendAbortAsync(CancellationToken.None);
             var addOn = new CommunicatorNt8();
 
             Assert.True(await addOn.GetAbortFromApp());
             Assert.True(addOn.IsAborted);
             Assert.True(await sent);
+
+            addOn.AddFeedbackToApp(new FeedbackMessage { Message = "*Aborted", IsDone = true });
+            var last = app.WaitForFeedbackAsync(CancellationToken.None);
+            await Task.WhenAny(last, Task.Delay(5000));
+            app.CloseFeedbackPipe();
+            Assert.Equal("*Aborted", (await last)?.Message);
         }
 
         [Fact]
