@@ -141,9 +141,9 @@ namespace NinjaManagerApp
             e.Cancel = IsCloseDisabled;
             if (!IsCloseDisabled)
             {
-                // The save runs on the thread pool without being awaited, and it runs on every
-                // close attempt, including ones that only hide to the tray.
-                Task.Run(SaveSettings);
+                // The save is waited for, so the process cannot end in the middle of it, and it
+                // runs on every close attempt, including ones that only hide to the tray.
+                SaveSettings().Wait();
                 // While the scheduler is not idle, the window always hides instead of closing.
                 // ForceClose from the tray menu bypasses only the StartInTray rule.
                 if (Core.SchedulerState != Core.SchedulerStatus.Idle || (Core.ActiveSettings.StartInTray && !ForceClose))
@@ -151,6 +151,12 @@ namespace NinjaManagerApp
                     MinimizeToTray(true);
                     e.Cancel = true;
                 }
+            }
+            // The tray icon goes only with a close that goes through, however it was asked for.
+            if (!e.Cancel)
+            {
+                NotifyIcon.Visible = false;
+                NotifyIcon.Dispose();
             }
         }
         #endregion
@@ -527,8 +533,6 @@ namespace NinjaManagerApp
             // Set before Close so OnClosing does not send the window back to the tray because of
             // StartInTray.
             ForceClose = true;
-            NotifyIcon.Visible = false;
-            NotifyIcon.Dispose();
             this.Close();
         }
 
