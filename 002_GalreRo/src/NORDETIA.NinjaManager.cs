@@ -74,6 +74,7 @@ namespace GalreRo
         
         private ProcHandler ProcHandler {get; set;}
         private bool IsControlCenterReady { get; set; } 
+        private bool IsCycleStarted { get; set; }
 
 
         public GalreRo() : base() 
@@ -130,8 +131,8 @@ namespace GalreRo
                 if (chart != null)
                 {
                     // Charts are keyed by their active ChartControl when the window is created.
-                    // Removal uses the same property, so a chart whose active control changed in
-                    // between stays registered.
+                    // Removal also drops every control owned by the closed window, so a chart
+                    // whose active control changed in between does not stay registered.
                     ChartDataRegistry.TryAdd(chart.ActiveChartControl, new ChartData(chart.ActiveChartControl));
                 }
             }
@@ -151,6 +152,8 @@ namespace GalreRo
                 {
                     ChartData data;
                     ChartDataRegistry.TryRemove(c.ActiveChartControl, out data);
+                    foreach (ChartControl owned in ChartDataRegistry.Keys.Where(x => x.OwnerChart == c).ToList())
+                        ChartDataRegistry.TryRemove(owned, out data);
                 }
 
             }
@@ -274,7 +277,8 @@ namespace GalreRo
         
         private async Task<bool> HandleConnections()
         {
-            this.ConnectedConnections.Clear();
+            lock (this.ConnectedConnections)
+                this.ConnectedConnections.Clear();
 
             if (this.CommandMessage == null || this.CommandMessage.Connections == null)
                 return OnFail();
@@ -311,6 +315,10 @@ namespace GalreRo
                             if (this.IsHalted)
                                 break;
                         }
+                        // One that is already connected, such as a connect on startup, is counted
+                        // here, as its status event may have come before the list was cleared.
+                        else if (Connection.Connections.Any(x => x.Options.Name == cname && x.PriceStatus == ConnectionStatus.Connected))
+                            OnConnected(cname);
 
                     }
                 }
@@ -332,17 +340,24 @@ namespace GalreRo
                 SendFeedback("Connected " + name);
                 string ent = name;
 
-                if (!this.ConnectedConnections.Contains(ent))
-                    this.ConnectedConnections.Add(ent);
-
-                // The cycle starts only when every requested name has been seen connected. Extra
-                // connections do not matter, and a repeated Connected event for an already
-                // complete set starts the cycle again.
-                if (this.CommandMessage != null && 
-                    this.CommandMessage.Connections != null && 
-                    this.CommandMessage.Connections.Except(this.ConnectedConnections).Count() == 0)
+                // Status events can come on several threads at once, so the list is used under
+                // its lock.
+                lock (this.ConnectedConnections)
                 {
-                    CycleWorkspacesOnAllConnected();
+                    if (!this.ConnectedConnections.Contains(ent))
+                        this.ConnectedConnections.Add(ent);
+
+                    // The cycle starts only when every requested name has been seen connected,
+                    // and not before the Control Center is ready: HandleConnections starts it for
+                    // an empty list. Extra connections do not matter, and a repeated Connected
+                    // event for an already complete set is ignored by the cycle.
+                    if (this.IsControlCenterReady &&
+                        this.CommandMessage != null && 
+                        this.CommandMessage.Connections != null && 
+                        this.CommandMessage.Connections.Except(this.ConnectedConnections).Count() == 0)
+                    {
+                        CycleWorkspacesOnAllConnected();
+                    }
                 }
 
             }
@@ -354,6 +369,14 @@ namespace GalreRo
 
         private bool CycleWorkspacesOnAllConnected()
         {
+            // The cycle runs once per run, however often all connections are seen connected.
+            lock (this.ConnectedConnections)
+            {
+                if (this.IsCycleStarted)
+                    return true;
+                this.IsCycleStarted = true;
+            }
+
             if (this.CommandMessage == null)
                 return OnFail();
 
@@ -370,14 +393,17 @@ namespace GalreRo
             { 
             try {
             // Same inverted flag as at start-up: true means the active workspace's charts did not
-            // finish, and the cycle stops without calling OnDone.
+            // finish, and the run fails as it does at start-up.
             bool ok = this.ChartDataRegistry.Count > 0;
 
             if (ok)
                 ok = await ChartWaiter(WorkspaceOptions.GetActiveWorkspaceFromXml) != WaitResults.Ok;
 
             if (ok)
+            {
+                OnFail();
                 return;
+            }
 
             string currWs = WorkspaceOptions.GetActiveWorkspaceFromXml;
 
@@ -513,9 +539,13 @@ namespace GalreRo
             await Task.Delay(3000);
             SendFeedback("Switching to: " + this.CommandMessage.SwitchToWorkspace);
             // With hidden windows, Both shows the target workspace's windows and hides every other
-            // workspace window.
+            // workspace window. With no open target, the windows are left as they are, so they are
+            // not all hidden.
             if (!this.CommandMessage.ShowAllWindows)
-                SwitchWorkspaceWindows(this.CommandMessage.SwitchToWorkspace, Shows.Both);
+            {
+                if (WorkspaceOptions.OpenWorkspacesFromXml.Contains(this.CommandMessage.SwitchToWorkspace))
+                    SwitchWorkspaceWindows(this.CommandMessage.SwitchToWorkspace, Shows.Both);
+            }
             else
             {
                 SendFeedback("Showing all windows");

@@ -73,12 +73,14 @@ namespace NinjaTrader.Cbi
 
         public ConnectOptions Options { get; private set; }
 
+        public ConnectionStatus PriceStatus { get; private set; }
+
         /// <summary>
         /// Connects at once and reports the price feed as connected.
         /// </summary>
         public static Connection Connect(ConnectOptions options)
         {
-            var connection = new Connection { Options = options };
+            var connection = new Connection { Options = options, PriceStatus = ConnectionStatus.Connected };
             Connections.Add(connection);
             ConnectionStatusUpdate?.Invoke(connection, new ConnectionStatusEventArgs { Connection = connection, PriceStatus = ConnectionStatus.Connected });
             return connection;
