@@ -98,12 +98,12 @@ namespace GalreRo
         {
             // This guard keeps the handler from being attached twice, which would run it twice per
             // render.
-            // The flag is set only once the handler is attached, so a chart with no owner window
-            // yet is attached by a later start.
             if (IsWaitingForRender) return;
             IsRendered = false;
             if (cc != null && cc.OwnerChart != null)
             {
+                // The flag is set only once the handler is attached, so a chart with no owner
+                // window yet is attached by a later start.
                 IsWaitingForRender = true;
                 cc.OwnerChart.ContentRendered += OwnerChart_ContentRendered;
             }
