@@ -62,18 +62,18 @@ namespace NinjaManager.Tests
             Sandbox.FreshNtFolder();
             var settings = new Settings { UseEmptyWorkspace = true, LeaveWorkspaces = true };
 
-            SettingsApplier.ui(settings);
+            SettingsApplier.PrepareEmptyWorkspace(settings);
             settings.UseEmptyWorkspace = false;
             settings.LeaveWorkspaces = false;
-            SettingsApplier.ui(settings);
+            SettingsApplier.PrepareEmptyWorkspace(settings);
 
-            Assert.False(SettingsApplier.uj(settings));
+            Assert.False(SettingsApplier.UsesEmptyWorkspace(settings));
             Assert.Empty(Directory.GetFiles(AppPaths.WorkspacesDir));
 
             settings.UseEmptyWorkspace = true;
-            SettingsApplier.ui(settings);
+            SettingsApplier.PrepareEmptyWorkspace(settings);
 
-            Assert.True(SettingsApplier.uj(settings));
+            Assert.True(SettingsApplier.UsesEmptyWorkspace(settings));
             Assert.True(File.Exists(Path.Combine(AppPaths.WorkspacesDir, AppPaths.EmptyWorkspace + ".xml")));
             var index = XDocument.Load(Path.Combine(AppPaths.WorkspacesDir, "_Workspaces.xml")).Root;
             Assert.Equal(new[] { AppPaths.EmptyWorkspace }, index.Element("OpenWorkspaces").Elements().Select(e => e.Value));
@@ -105,16 +105,16 @@ namespace NinjaManager.Tests
             var exporter = new SettingsExporter(settings);
             var log = new List<string>();
 
-            Assert.False(exporter.ds(log.Add));
+            Assert.False(exporter.DeleteIfDue(log.Add));
             settings.EnableDelete = true;
-            Assert.False(exporter.ds(log.Add));
+            Assert.False(exporter.DeleteIfDue(log.Add));
             settings.DeleteDay = (Settings.DeleteDays)(int)now.DayOfWeek;
             settings.DelFromHourString = (now.Hour + 1).ToString();
-            Assert.False(exporter.ds(log.Add));
+            Assert.False(exporter.DeleteIfDue(log.Add));
             Assert.Empty(log);
 
             settings.DelFromHourString = "00";
-            Assert.True(exporter.ds(log.Add));
+            Assert.True(exporter.DeleteIfDue(log.Add));
 
             Assert.Equal(2, log.Count);
             Assert.False(Directory.Exists(Path.Combine(nt, "db", "cache")));
@@ -124,7 +124,7 @@ namespace NinjaManager.Tests
             Assert.True(File.Exists(Path.Combine(nt, "db", "keep.txt")));
 
             // Done once in today's window.
-            Assert.False(exporter.ds(log.Add));
+            Assert.False(exporter.DeleteIfDue(log.Add));
         }
 
         [Fact]
@@ -137,14 +137,14 @@ namespace NinjaManager.Tests
             var exited = new ManualResetEventSlim();
             var exitedUnwatched = new ManualResetEventSlim();
 
-            Assert.True(host.gz(exe, Settings.Priorities.Normal, exited.Set));
+            Assert.True(host.Start(exe, Settings.Priorities.Normal, exited.Set));
             Assert.True(exited.Wait(5000));
 
-            Assert.True(host.gz(exe, Settings.Priorities.Normal, exitedUnwatched.Set));
+            Assert.True(host.Start(exe, Settings.Priorities.Normal, exitedUnwatched.Set));
             host.Dispose();
             Assert.False(exitedUnwatched.Wait(1500));
 
-            Assert.False(host.gz(Path.Combine(Sandbox.Home, "missing.exe"), Settings.Priorities.Normal, () => { }));
+            Assert.False(host.Start(Path.Combine(Sandbox.Home, "missing.exe"), Settings.Priorities.Normal, () => { }));
         }
     }
 }

@@ -577,7 +577,7 @@ namespace NinjaManagerApp
         {
             // Switches to the status tab so the cleanup log is in view.
             mainTabs.SelectedIndex = 0;
-            Core.ExportSettingsFile(true);
+            Core.DeleteCaches(true);
         }
 
         private void cbEnableDelete_Checked(object sender, RoutedEventArgs e)

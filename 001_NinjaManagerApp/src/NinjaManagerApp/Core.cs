@@ -76,7 +76,7 @@ namespace NinjaManagerApp
             WasCacheDelete = false;
 
             // check EXE
-            string exeName = SystemCheck.en(ActiveSettings.Bit == Settings.Bits.Bit64);
+            string exeName = SystemCheck.GetNtExePath(ActiveSettings.Bit == Settings.Bits.Bit64);
             if (string.IsNullOrWhiteSpace(exeName))
             {
                 ShowMessage(StringTable.hd(3260), StringTable.hd(1762));
@@ -85,7 +85,7 @@ namespace NinjaManagerApp
             }
 
             // check root
-            if (!SystemCheck.ue())
+            if (!SystemCheck.NtUserDirExists())
             {
                 ShowMessage(StringTable.hd(3337), StringTable.hd(1762));
                 StopScheduler(ScheduleStopReason.ErrorStop);
@@ -97,21 +97,21 @@ namespace NinjaManagerApp
             PauseScheduler();
 
             // ignore if too early
-            if (NtProc.gz(NtDefaultError))
+            if (NtProc.IsRunning(NtDefaultError))
                 return false;
 
             // Must be set before GetFeedbackAsync starts, because it goes into the command
             // message.
-            WasCacheDelete = ExportSettingsFile(false);
+            WasCacheDelete = DeleteCaches(false);
 
-            SettingsApplier.ui(ActiveSettings);
+            SettingsApplier.PrepareEmptyWorkspace(ActiveSettings);
 
-            if (SettingsApplier.uj(ActiveSettings))
+            if (SettingsApplier.UsesEmptyWorkspace(ActiveSettings))
                 ShowMessage(StringTable.hd(3448), StringTable.hd(3513));
 
             ParentWindow.InvokeStateUpdate(1);
 
-            SettingsApplier.hb(ActiveSettings);
+            SettingsApplier.SetLastUse(ActiveSettings);
 
             // RUN!
             try
@@ -122,7 +122,7 @@ namespace NinjaManagerApp
 
                 ShowMessage(StringTable.hd(3516), StringTable.hd(3513));
 
-                if(!NtProc.gz(exeName, ActiveSettings.Priority, ActCantConnect) )
+                if(!NtProc.Start(exeName, ActiveSettings.Priority, ActCantConnect) )
                     return false;
 
                 // This method can run on the timer thread, so window changes go through the
@@ -377,20 +377,21 @@ namespace NinjaManagerApp
         }
 
         #endregion
-        #region SETTINGS EXPORT LOGIC
+        #region CACHE CLEANUP LOGIC
 
-        internal bool ExportSettingsFile(bool how)
+        internal bool DeleteCaches(bool now)
         {
-            var _cd = new SettingsExporter(ActiveSettings);
+            var exporter = new SettingsExporter(ActiveSettings);
 
-            // With true, the call always reports success. With false, the result comes from ds.
-            if (how)
+            // With true, the call always reports success. With false, the result comes from
+            // DeleteIfDue.
+            if (now)
             {
-                _cd.uc(m => ShowMessage(m, StringTable.hd(5552)));
+                exporter.DeleteNow(m => ShowMessage(m, StringTable.hd(5552)));
                 return true;
             }
 
-            return _cd.ds(m => ShowMessage(m, StringTable.hd(5552)));
+            return exporter.DeleteIfDue(m => ShowMessage(m, StringTable.hd(5552)));
         }
 
         internal bool ConfirmWarning()

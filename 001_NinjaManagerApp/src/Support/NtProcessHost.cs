@@ -15,7 +15,7 @@ namespace Support
         /// <summary>
         /// When NinjaTrader already runs, reports its start time and returns true.
         /// </summary>
-        internal bool gz(Action<bool, DateTime> onRunning)
+        internal bool IsRunning(Action<bool, DateTime> onRunning)
         {
             var running = Process.GetProcessesByName("NinjaTrader").FirstOrDefault();
             if (running == null)
@@ -29,7 +29,7 @@ namespace Support
         /// Starts the exe at the priority and calls onExit when it exits while watched. False when
         /// it could not start.
         /// </summary>
-        internal bool gz(string exe, Settings.Priorities priority, Action onExit)
+        internal bool Start(string exe, Settings.Priorities priority, Action onExit)
         {
             try
             {

@@ -14,9 +14,9 @@ namespace Support
         /// Writes the empty helper workspace and makes it the one workspace NinjaTrader opens at
         /// start, so the add-on can open the chosen ones one by one.
         /// </summary>
-        internal static void ui(Settings settings)
+        internal static void PrepareEmptyWorkspace(Settings settings)
         {
-            if (!uj(settings))
+            if (!UsesEmptyWorkspace(settings))
                 return;
 
             Directory.CreateDirectory(AppPaths.WorkspacesDir);
@@ -28,11 +28,11 @@ namespace Support
         }
 
         /// <summary>
-        /// Whether ui prepares the empty workspace.
+        /// Whether PrepareEmptyWorkspace prepares the empty workspace.
         /// </summary>
-        internal static bool uj(Settings settings) => settings.UseEmptyWorkspace && !settings.LeaveWorkspaces;
+        internal static bool UsesEmptyWorkspace(Settings settings) => settings.UseEmptyWorkspace && !settings.LeaveWorkspaces;
 
-        internal static void hb(Settings settings)
+        internal static void SetLastUse(Settings settings)
         {
             settings.LastUse = DateTime.Now;
         }

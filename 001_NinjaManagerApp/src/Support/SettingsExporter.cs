@@ -19,7 +19,7 @@ namespace Support
         /// <summary>
         /// Deletes the chosen folders now.
         /// </summary>
-        internal void uc(Action<string> log)
+        internal void DeleteNow(Action<string> log)
         {
             var chosen = new[]
             {
@@ -53,7 +53,7 @@ namespace Support
         /// <summary>
         /// Cleans when enabled, on the chosen day, inside today's window and not yet done in it.
         /// </summary>
-        internal bool ds(Action<string> log)
+        internal bool DeleteIfDue(Action<string> log)
         {
             var now = DateTime.Now;
             var from = TodayAt(Settings.DelFromHourString, Settings.DelFromMinuteString);
@@ -64,7 +64,7 @@ namespace Support
                 || now < from || now > to || Settings.LastDeleteTime >= from)
                 return false;
 
-            uc(log);
+            DeleteNow(log);
             return true;
         }
 

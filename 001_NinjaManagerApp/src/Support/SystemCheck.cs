@@ -8,7 +8,7 @@ namespace Support
         /// <summary>
         /// The path of the 64-bit or 32-bit NinjaTrader.exe, or empty when that one is not installed.
         /// </summary>
-        internal static string en(bool is64)
+        internal static string GetNtExePath(bool is64)
         {
             var exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "NinjaTrader 8", is64 ? "bin64" : "bin", "NinjaTrader.exe");
             return File.Exists(exe) ? exe : string.Empty;
@@ -17,6 +17,6 @@ namespace Support
         /// <summary>
         /// Whether NinjaTrader's user folder exists.
         /// </summary>
-        internal static bool ue() => Directory.Exists(AppPaths.NtUserDir);
+        internal static bool NtUserDirExists() => Directory.Exists(AppPaths.NtUserDir);
     }
 }
