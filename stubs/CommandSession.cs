@@ -10,23 +10,23 @@ namespace NinjaManagerApp
         private readonly Core core;
         private Image pictureBox;
 
-        internal event Func<bool> tw;
+        internal event Func<bool> ReadyCheck;
 
         internal CommandSession(Core core)
         {
             this.core = core;
         }
 
-        internal void dg(Image picture)
+        internal void SetPictureBox(Image picture)
         {
             pictureBox = picture;
         }
 
-        internal void dg()
+        internal void Start()
         {
         }
 
-        internal void dh()
+        internal void OpenPicture()
         {
         }
     }

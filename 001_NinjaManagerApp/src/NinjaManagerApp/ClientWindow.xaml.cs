@@ -103,7 +103,7 @@ namespace NinjaManagerApp
                 }
             }
 
-            Core.ActiveJob.tw += ConfirmReady;
+            Core.ActiveJob.ReadyCheck += ConfirmReady;
 
             // The window handle exists only once the window source is created, so the message hook
             // is attached here in Loaded rather than in the constructor.
@@ -286,7 +286,7 @@ namespace NinjaManagerApp
         {
             Core.FeedbackList.Clear();
         }
-        private void SetPicture(ThumbnailInfo filename, BitmapImage image, TimeSpan duration)
+        private void SetPicture(ThumbnailInfo thumbnail, BitmapImage image, TimeSpan duration)
         {
             // Marshals to the UI thread, so this may be called from any thread.
             containerImage.Dispatcher.InvokeAsync(() =>
@@ -381,7 +381,7 @@ namespace NinjaManagerApp
 
         private void imgContainer_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Core.ActiveJob.dh();
+            Core.ActiveJob.OpenPicture();
             return;
         }
 

@@ -60,8 +60,8 @@ namespace NinjaManagerApp
             try
             {
                 ActiveJob = new CommandSession(this);
-                ActiveJob.dg(ParentWindow.containerImage);
-                ActiveJob.dg();
+                ActiveJob.SetPictureBox(ParentWindow.containerImage);
+                ActiveJob.Start();
 
                 ShowMessage(StringTable.hd(3231), StringTable.hd(2346));
             }
