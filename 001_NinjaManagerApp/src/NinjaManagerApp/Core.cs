@@ -65,7 +65,7 @@ namespace NinjaManagerApp
 
                 ShowMessage(StringTable.hd(3231), StringTable.hd(2346));
             }
-            catch (Exception b9) { ShowMessage(b9.ToString(), StringTable.hd(1762)); }
+            catch (Exception ex) { ShowMessage(ex.ToString(), StringTable.hd(1762)); }
         }
 
         internal bool TryStartRun(StartReason how)
@@ -277,14 +277,14 @@ namespace NinjaManagerApp
                 return;
             }
 
-            TimeSpan _t = NextRunTime - DateTime.Now;
+            TimeSpan left = NextRunTime - DateTime.Now;
 
             // Each step's threshold is above its interval, so a tick never jumps past the run
             // time. For example, 90 minutes left gives an hourly tick at 30 minutes left, then
             // minute ticks down to 3 minutes, then one-second ticks.
-            if (_t.TotalMinutes > 70)
+            if (left.TotalMinutes > 70)
                 Scheduler.Interval = 3600 * 1000; /* 1 hour */
-            else if (_t.TotalMinutes > 3)
+            else if (left.TotalMinutes > 3)
                 Scheduler.Interval = 60 * 1000; /* 1 min */
             else
                 Scheduler.Interval = 1000; /* 1 second */
@@ -294,47 +294,47 @@ namespace NinjaManagerApp
 
         private string ElapsedNextRun()
         {
-            var _t = NextRunTime - DateTime.Now;
+            var left = NextRunTime - DateTime.Now;
             // For example, 2.5 hours left gives "2" hours and 150 - 120 = 30 minutes.
-            if (_t.TotalDays > 1)
-                return StringTable.hd(4033) + Math.Floor(_t.TotalDays) + StringTable.hd(4054);
+            if (left.TotalDays > 1)
+                return StringTable.hd(4033) + Math.Floor(left.TotalDays) + StringTable.hd(4054);
 
-            if (_t.TotalHours > 1)
-                return Math.Floor(_t.TotalHours) + StringTable.hd(4065) + Math.Floor(_t.TotalMinutes - Math.Floor(_t.TotalHours) * 60) + StringTable.hd(4080);
+            if (left.TotalHours > 1)
+                return Math.Floor(left.TotalHours) + StringTable.hd(4065) + Math.Floor(left.TotalMinutes - Math.Floor(left.TotalHours) * 60) + StringTable.hd(4080);
 
-            if (_t.TotalMinutes > 2)
-                return Math.Floor(_t.TotalMinutes) + StringTable.hd(4080);
+            if (left.TotalMinutes > 2)
+                return Math.Floor(left.TotalMinutes) + StringTable.hd(4080);
 
-            return Math.Floor(_t.TotalSeconds) + StringTable.hd(4097);
+            return Math.Floor(left.TotalSeconds) + StringTable.hd(4097);
         }
 
         private bool SchedulerValidDate()
         {
-            var _r = DateTime.Now;
+            var now = DateTime.Now;
 
             // update every day's runtime with current date
-            int _wn = (int)_r.DayOfWeek;
-            foreach (var eday in ActiveSettings.Days)
+            int today = (int)now.DayOfWeek;
+            foreach (var day in ActiveSettings.Days)
             {
-                int _d = eday.DayNo - _wn;
-                // _d is the number of days from today to that weekday, with Sunday as 0. A weekday
+                int days = day.DayNo - today;
+                // days is the number of days from today to that weekday, with Sunday as 0. A weekday
                 // already past, a time earlier today, or the minute of the last start all move the
                 // run a week ahead. For example, on Wednesday (3) a Monday (1) entry gives -2 + 7
                 // = 5 days. The last-start rule stops a run that finishes within its own minute
                 // from starting again straight away.
-                if (_d < 0 || (_d == 0 && ((eday.Hour < _r.Hour) || ((eday.Hour == _r.Hour) && (eday.Minute < _r.Minute)))) || (_d == 0 && (LastNtCallTime.Hour == _r.Hour && LastNtCallTime.Minute == _r.Minute)))
-                    _d += 7;
+                if (days < 0 || (days == 0 && ((day.Hour < now.Hour) || ((day.Hour == now.Hour) && (day.Minute < now.Minute)))) || (days == 0 && (LastNtCallTime.Hour == now.Hour && LastNtCallTime.Minute == now.Minute)))
+                    days += 7;
 
                 // Seconds are zeroed, and AddDays carries the date over month and year ends.
-                eday.RunTime = new DateTime(_r.Year, _r.Month, _r.Day, eday.Hour, eday.Minute, 0).AddDays(_d);
+                day.RunTime = new DateTime(now.Year, now.Month, now.Day, day.Hour, day.Minute, 0).AddDays(days);
             }
 
             // from all available runtimes, pick the nearest one
-            var _m = ActiveSettings.Days.Where(_ => _.NTCallActive);
+            var active = ActiveSettings.Days.Where(d => d.NTCallActive);
             // With no active days, false is returned and NextRunTime keeps its previous value.
-            if (_m.Count() > 0)
+            if (active.Count() > 0)
             {
-                NextRunTime = _m.Min(_ => _.RunTime);
+                NextRunTime = active.Min(d => d.RunTime);
                 return true;
             }
 
@@ -348,23 +348,23 @@ namespace NinjaManagerApp
                 // Returns true even when the key cannot be opened. Any exception gives false.
                 if (isAdd)
                 {
-                    using (var _rk1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.hd(4114), true))
+                    using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.hd(4114), true))
                     {
-                        if (_rk1 != null)
+                        if (key != null)
                         {
-                            var _v = System.Reflection.Assembly.GetExecutingAssembly().Location + StringTable.hd(4213);
+                            var command = System.Reflection.Assembly.GetExecutingAssembly().Location + StringTable.hd(4213);
 
-                            _rk1.SetValue(StringTable.hd(4236), _v);
+                            key.SetValue(StringTable.hd(4236), command);
                         }
                     }
                 }
                 else
                 {
-                    using (var _rk2 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.hd(4114), true))
+                    using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.hd(4114), true))
                     {
-                        if (_rk2 != null)
-                            if (_rk2.GetValue(StringTable.hd(4236)) != null)
-                                _rk2.DeleteValue(StringTable.hd(4236));
+                        if (key != null)
+                            if (key.GetValue(StringTable.hd(4236)) != null)
+                                key.DeleteValue(StringTable.hd(4236));
                     }
                 }
             }
