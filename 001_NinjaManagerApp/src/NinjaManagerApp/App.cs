@@ -40,7 +40,7 @@ namespace NinjaManagerApp
                 // before the process exits.
                 Current.Shutdown();
 
-                bool result = PostMessage((IntPtr)HWND_BROADCAST, WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
+                PostMessage((IntPtr)HWND_BROADCAST, WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
 
             }
             else

@@ -99,7 +99,7 @@ namespace NinjaManagerApp
                 }
                 else if (Core.ActiveSettings.StartWithClient)
                 {
-                    var triggerResult = Core.TryStartRun(Core.StartReason.Restart);
+                    Core.TryStartRun(Core.StartReason.Restart);
                 }
             }
 
@@ -263,7 +263,7 @@ namespace NinjaManagerApp
             // NinjaTrader starts, does nothing.
             if (runNowButton.Tag == null || (int)runNowButton.Tag == 0)
             {
-                var triggerResult = Core.TryStartRun(Core.StartReason.Manual);
+                Core.TryStartRun(Core.StartReason.Manual);
             }
             else if ((int)runNowButton.Tag == 2)
             {
@@ -309,7 +309,7 @@ namespace NinjaManagerApp
             var tb = sender as TextBox;
             // Tag must be set on every time box. "T_" marks per-day trigger boxes, and H and M
             // pick the wrap bound.
-            var combinedtag = (sender as TextBox).Tag.ToString();
+            var combinedtag = tb.Tag.ToString();
             var istrigger = combinedtag.Contains("T_");
             var tagContainsHour = combinedtag.Contains("H");
             var tagContainsMinute = combinedtag.Contains("M");
@@ -334,7 +334,7 @@ namespace NinjaManagerApp
             e.Handled = true;
             if (Regex.IsMatch(e.Text, "[^0-9]+")) return;
             var tb = sender as TextBox;
-            var combinedtag = (sender as TextBox).Tag.ToString();
+            var combinedtag = tb.Tag.ToString();
             var istrigger = combinedtag.Contains("T_");
             var tagContainsHour = combinedtag.Contains("H");
             var tagContainsMinute = combinedtag.Contains("M");
@@ -435,7 +435,7 @@ namespace NinjaManagerApp
             {
                 TemplateFeedbackTimer = new System.Timers.Timer()
                 {
-                    Interval = System.TimeSpan.FromMilliseconds(3000).TotalMilliseconds
+                    Interval = 3000
                 };
                 TemplateFeedbackTimer.Elapsed += (o, i) =>
                 {
@@ -518,8 +518,8 @@ namespace NinjaManagerApp
             System.Windows.Forms.ContextMenu context = new System.Windows.Forms.ContextMenu();
             System.Windows.Forms.MenuItem Mi_open = new System.Windows.Forms.MenuItem((string)FindResource("DIALOGMENUOPEN_TEXT"), Mi_ClickOpen);
             System.Windows.Forms.MenuItem Mi_close = new System.Windows.Forms.MenuItem((string)FindResource("DIALOGMENUCLOSE_TEXT"), Mi_ClickClose);
-            var itemMi_open = context.MenuItems.Add(Mi_open);
-            var itemMi_close = context.MenuItems.Add(Mi_close);
+            context.MenuItems.Add(Mi_open);
+            context.MenuItems.Add(Mi_close);
             return context;
         }
         // Menu Click

@@ -85,8 +85,8 @@ namespace NinjaManagerApp
                         // returned.
                         using (var writer = new StreamWriter(PipeMessage))
                         {
-                            var serializer1 = new XmlSerializer(arguments.GetType());
-                            serializer1.Serialize(writer, arguments);
+                            var serializer = new XmlSerializer(arguments.GetType());
+                            serializer.Serialize(writer, arguments);
                         }
                     }
 
@@ -196,11 +196,10 @@ namespace NinjaManagerApp
                 PipeFeedback = new NamedPipeServerStream(CONST_PIPE_FEEDBACK, PipeDirection.InOut);
                 PipeFeedback.WaitForConnection();
 
-                var serializer1 = new XmlSerializer(typeof(FeedbackMessage));
+                var serializer = new XmlSerializer(typeof(FeedbackMessage));
                 using (var reader = new StreamReader(PipeFeedback))
                 {
-                    var data = (FeedbackMessage)serializer1.Deserialize(reader);
-                    return data;
+                    return (FeedbackMessage)serializer.Deserialize(reader);
                 }
             }
             catch (Exception)

@@ -20,10 +20,9 @@ namespace NinjaManagerApp
 
             Message = message;
             Time = DateTime.Now;
-            var temp = Time;
             // 12-hour clock with a culture-dependent AM/PM marker, so 14:05:09 shows as 02:05:09
             // PM.
-            TimeString = temp.ToString("hh:mm:ss tt");
+            TimeString = Time.ToString("hh:mm:ss tt");
             Type = type;
         }
 

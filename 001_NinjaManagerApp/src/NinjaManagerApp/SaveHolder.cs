@@ -62,7 +62,7 @@ namespace NinjaManagerApp
             if (selected != null)
             {
                 // Only the first template with this name is removed before the new one is added.
-                bool success = SettingsList.Remove(selected);
+                SettingsList.Remove(selected);
                 overwrittenStr = "[Existing template was overwritten!]";
             }
             // The active settings are cloned, so later edits to them do not change the stored
@@ -88,7 +88,7 @@ namespace NinjaManagerApp
                 return;
             }
             // Every template with this name is removed, not just the first.
-            int count = SettingsList.RemoveAll(e => e.Name == name);
+            SettingsList.RemoveAll(e => e.Name == name);
             updateVisualList?.Invoke(SettingsListVisual);
             feedback?.Invoke("Template [" + name + "] deleted successfully!", false);
             SaveToXml();

@@ -153,7 +153,7 @@ namespace NinjaManagerApp
             // the constructor, on deserialization and in CopyFrom.
             set
             {
-                startWithWindows = value; var res = Core.SetAutoStart(value);
+                startWithWindows = value; Core.SetAutoStart(value);
             }
         }
 
@@ -622,7 +622,7 @@ namespace NinjaManagerApp
                 }
             }
 
-            var removedConnections = Connections.RemoveAll(e => e.Name == ResourceLoader.GetString(1861) || e.Name == ResourceLoader.GetString(1900));
+            Connections.RemoveAll(e => e.Name == ResourceLoader.GetString(1861) || e.Name == ResourceLoader.GetString(1900));
 
             Connections = Connections.OrderBy(e => e.Name).ToList();
 
@@ -674,7 +674,7 @@ namespace NinjaManagerApp
             }
 
             // Workspaces no longer found on disk are dropped, even if they were enabled.
-            var removed = Workspaces.RemoveAll(e => !newWorkspaces.Contains(e.Name));
+            Workspaces.RemoveAll(e => !newWorkspaces.Contains(e.Name));
 
             Workspaces = Workspaces.OrderBy(e => e.Name).ToList();
 
