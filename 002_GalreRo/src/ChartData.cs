@@ -120,15 +120,15 @@ namespace GalreRo
         internal async Task<bool> WaitForRender(int maxSeconds)
         {
             int waitInterval = 100;
-            int c = 0;
+            int waited = 0;
             // This polls every 100 ms and the bound is inclusive, so maxSeconds 5 gives up to 51
             // checks, about 5.1 s. With 0 it checks once, and a negative value returns false
             // without checking.
-            while (c <= maxSeconds * 1000)
+            while (waited <= maxSeconds * 1000)
             {
                 if (IsRendered) return true;
                 await Task.Delay(waitInterval);
-                c += waitInterval;
+                waited += waitInterval;
             }
             return false;
         }

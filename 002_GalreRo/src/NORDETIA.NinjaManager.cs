@@ -215,15 +215,15 @@ namespace GalreRo
                 // before the registry count is read.
                 await Task.Delay(2000);
 
-                // Here ok ends up true only when charts exist and waiting for the active workspace
-                // does not return Ok. In that case the run is marked failed before any connection
-                // is made.
-                bool ok = this.ChartDataRegistry.Count > 0;
+                // Here failed ends up true only when charts exist and waiting for the active
+                // workspace does not return Ok. In that case the run is marked failed before any
+                // connection is made.
+                bool failed = this.ChartDataRegistry.Count > 0;
 
-                if (ok)
-                    ok = await ChartWaiter(WorkspaceOptions.GetActiveWorkspaceFromXml) != WaitResults.Ok;
+                if (failed)
+                    failed = await ChartWaiter(WorkspaceOptions.GetActiveWorkspaceFromXml) != WaitResults.Ok;
 
-                if (ok)
+                if (failed)
                 {
                     OnFail();
                     return false;
@@ -338,14 +338,13 @@ namespace GalreRo
             {
 
                 SendFeedback("Connected " + name);
-                string ent = name;
 
                 // Status events can come on several threads at once, so the list is used under
                 // its lock.
                 lock (this.ConnectedConnections)
                 {
-                    if (!this.ConnectedConnections.Contains(ent))
-                        this.ConnectedConnections.Add(ent);
+                    if (!this.ConnectedConnections.Contains(name))
+                        this.ConnectedConnections.Add(name);
 
                     // The cycle starts only when every requested name has been seen connected,
                     // and not before the Control Center is ready: HandleConnections starts it for
@@ -392,14 +391,13 @@ namespace GalreRo
             Task.Run(async () =>
             { 
             try {
-            // Same inverted flag as at start-up: true means the active workspace's charts did not
-            // finish, and the run fails as it does at start-up.
-            bool ok = this.ChartDataRegistry.Count > 0;
+            // As at start-up, the run fails when the active workspace's charts did not finish.
+            bool failed = this.ChartDataRegistry.Count > 0;
 
-            if (ok)
-                ok = await ChartWaiter(WorkspaceOptions.GetActiveWorkspaceFromXml) != WaitResults.Ok;
+            if (failed)
+                failed = await ChartWaiter(WorkspaceOptions.GetActiveWorkspaceFromXml) != WaitResults.Ok;
 
-            if (ok)
+            if (failed)
             {
                 OnFail();
                 return;
@@ -821,7 +819,7 @@ namespace GalreRo
                 WorkspaceOptions.CloseWorkspace(wsName, false, true, false);
                 // Also deletes that workspace's recovery folder, so it is not restored on the next
                 // start.
-                string dummyPath = Globals.UserDataDir + "workspaces\\recovery\\" + "_NinjaManagerEmptyWs";
+                string dummyPath = Globals.UserDataDir + "workspaces\\recovery\\" + wsName;
                 
                 if(Directory.Exists(dummyPath))
                     Directory.Delete(dummyPath, true);
@@ -1072,8 +1070,7 @@ namespace GalreRo
 
         private void SetNtProcess()
         {
-            var pc = Process.GetProcesses();
-            NtProcess = pc.FirstOrDefault(x => x.ProcessName.Contains("NinjaTrader"));
+            NtProcess = Process.GetProcesses().FirstOrDefault(x => x.ProcessName.Contains("NinjaTrader"));
         }
 
         /* Method for finding all windows (one of) managed by NT8 process and all of its children */ 
@@ -1092,10 +1089,10 @@ namespace GalreRo
 
                     if (root != null)
                     {
-                        T nattach = root as T;
+                        T visual = root as T;
 
-                        if (nattach != null)
-                            visualsOut.Add(nattach);
+                        if (visual != null)
+                            visualsOut.Add(visual);
                     }
                 }
             }
@@ -1116,9 +1113,9 @@ namespace GalreRo
                 return handles;
             }
 
-            foreach (ProcessThread hwnd in NtProcess.Threads)
+            foreach (ProcessThread thread in NtProcess.Threads)
                 EnumThreadWindows(
-                    hwnd.Id, 
+                    thread.Id, 
                     (hWnd, lParam) => 
                     {
                         // Returning true keeps the enumeration going, so every top-level window of
