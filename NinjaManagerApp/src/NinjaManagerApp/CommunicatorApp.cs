@@ -1,5 +1,4 @@
 using GalreRo;
-using NinjaManagerApp;
 
 using System;
 using System.IO;
